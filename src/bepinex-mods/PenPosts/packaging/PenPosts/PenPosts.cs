@@ -273,9 +273,5 @@ namespace PenPosts
         }
     }
 
-    public enum EdgeStyle { Band, Marks }
-
-    public enum PenForm { Fence, Round, Square }
-
-    public enum FallbackForm { Round, Square }
+    public enum PenForm { Auto, Round, Square }
 }
