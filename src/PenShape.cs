@@ -121,7 +121,7 @@ namespace PenPosts
             return FloorAt(pos, out float y) && pos.y >= y - 1f && pos.y <= y + 6f;
         }
 
-        // Each cell side between a cell in and one out, the cell in on its left, at that cell's floor.
+        // Each straight stretch of cell sides between cells in and out, the cells in on its left, at one floor height.
         public List<KeyValuePair<Vector3, Vector3>> Outline
         {
             get
@@ -136,7 +136,10 @@ namespace PenPosts
                         {
                             if (!Side(ci, cj, d)) continue;
                             float y = FloorY(ci + s_lx[d], cj + s_lz[d]);
-                            runs.Add(new KeyValuePair<Vector3, Vector3>(Corner(ci, cj, y), Corner(ci + s_dx[d], cj + s_dz[d], y)));
+                            if (Straight(ci - s_dx[d], cj - s_dz[d], d, y)) continue;
+                            int k = 1;
+                            while (Straight(ci + k * s_dx[d], cj + k * s_dz[d], d, y)) k++;
+                            runs.Add(new KeyValuePair<Vector3, Vector3>(Corner(ci, cj, y), Corner(ci + k * s_dx[d], cj + k * s_dz[d], y)));
                         }
                     }
                 }
@@ -219,6 +222,11 @@ namespace PenPosts
         {
             int r = (d + 3) % 4;
             return At(ci + s_lx[d], cj + s_lz[d]) && !At(ci + s_lx[r], cj + s_lz[r]);
+        }
+
+        private bool Straight(int ci, int cj, int d, float y)
+        {
+            return Side(ci, cj, d) && FloorY(ci + s_lx[d], cj + s_lz[d]) == y;
         }
 
         private bool At(int i, int j)
