@@ -493,7 +493,8 @@ namespace BepInEx
         public class DiskLogListener : ILogListener
         {
             private readonly object _lock = new object();
-            private StreamWriter _writer;
+            /// <summary>The log file's writer, as BepInEx's own.</summary>
+            public TextWriter LogWriter { get; private set; }
 
             /// <summary>localPath is relative to Paths.BepInExRootPath (or absolute).</summary>
             public DiskLogListener(string localPath,
@@ -505,7 +506,7 @@ namespace BepInEx
                 string dir = Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 var stream = new FileStream(path, appendLog ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
-                _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
+                LogWriter = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
             }
 
             public LogLevel DisplayedLogLevel { get; set; }
@@ -513,15 +514,15 @@ namespace BepInEx
             public void LogEvent(object sender, LogEventArgs eventArgs)
             {
                 if ((eventArgs.Level & DisplayedLogLevel) == 0) return;
-                lock (_lock) _writer?.WriteLine(eventArgs.ToString());
+                lock (_lock) LogWriter?.WriteLine(eventArgs.ToString());
             }
 
             public void Dispose()
             {
                 lock (_lock)
                 {
-                    _writer?.Dispose();
-                    _writer = null;
+                    LogWriter?.Dispose();
+                    LogWriter = null;
                 }
             }
         }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
@@ -15,8 +14,7 @@ namespace PenPosts.Tests
         {
             var disk = Logger.Listeners.OfType<DiskLogListener>().FirstOrDefault();
             if (disk == null) return null;
-            var writer = (StreamWriter)typeof(DiskLogListener).GetField("_writer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(disk);
-            return ((FileStream)writer.BaseStream).Name;
+            return ((FileStream)((StreamWriter)disk.LogWriter).BaseStream).Name;
         }
 
         private static string LogSince(long from)
