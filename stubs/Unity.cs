@@ -602,9 +602,9 @@ namespace UnityEngine
         public int childCount => Children.Count;
         public Transform GetChild(int i) => Children[i];
 
-        public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
-        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
-        public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
+        public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; Physics.Moved(); } }
+        public Quaternion localRotation { get => m_localRotation; set { m_localRotation = value; Physics.Moved(); } }
+        public Vector3 localScale { get => m_localScale; set { m_localScale = value; Physics.Moved(); } }
 
         public Vector3 position
         {
@@ -656,6 +656,7 @@ namespace UnityEngine
             m_parent?.Children.Add(this);
             if (worldPositionStays) SetPositionAndRotation(pos, rot);
             Physics.Changed();
+            Physics.Moved();
             if (m_parent != null) gameObject.Wake();
         }
     }

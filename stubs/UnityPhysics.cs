@@ -53,6 +53,11 @@ namespace UnityEngine
     {
         public Vector3 center;
         public Vector3 size = Vector3.one;
+        // where the physics last placed it: world to box, its middle and a ball round it
+        internal Matrix4x4 m_toLocal;
+        internal Vector3 m_mid;
+        internal float m_ball;
+        internal int m_placed = -1;
     }
 
     public class SphereCollider : Collider
@@ -77,10 +82,11 @@ namespace UnityEngine
     /// <summary>Queries over the box colliders of live, active objects; a ray that starts inside a box doesn't hit it.</summary>
     public static class Physics
     {
-        private static int s_version, s_listed = -1;
+        private static int s_version, s_listed = -1, s_moves;
         private static readonly List<BoxCollider> s_boxes = new List<BoxCollider>();
 
-        internal static void Changed() => s_version++;
+        internal static void Changed() { s_version++; s_moves++; }
+        internal static void Moved() => s_moves++;
 
         private static List<BoxCollider> Boxes()
         {
@@ -97,7 +103,28 @@ namespace UnityEngine
         private static bool Counts(BoxCollider b, int mask, QueryTriggerInteraction q)
             => (mask & (1 << b.gameObject.layer)) != 0 && !(b.isTrigger && q == QueryTriggerInteraction.Ignore);
 
-        private static Matrix4x4 ToLocal(BoxCollider b) => (b.transform.localToWorldMatrix * Matrix4x4.Translate(b.center)).inverse;
+        // The box's placement, worked out again only after something moved.
+        private static Matrix4x4 ToLocal(BoxCollider b)
+        {
+            if (b.m_placed == s_moves) return b.m_toLocal;
+            Matrix4x4 world = b.transform.localToWorldMatrix * Matrix4x4.Translate(b.center);
+            b.m_toLocal = world.inverse;
+            b.m_mid = world.MultiplyPoint3x4(Vector3.zero);
+            Vector3 h = b.size * 0.5f;
+            b.m_ball = world.MultiplyVector(new Vector3(h.x, 0f, 0f)).magnitude + world.MultiplyVector(new Vector3(0f, h.y, 0f)).magnitude
+                + world.MultiplyVector(new Vector3(0f, 0f, h.z)).magnitude;
+            b.m_placed = s_moves;
+            return b.m_toLocal;
+        }
+
+        // Whether the segment from a to b passes within reach of the box's ball.
+        private static bool Near(BoxCollider b, Vector3 a, Vector3 to, float reach)
+        {
+            ToLocal(b);
+            Vector3 d = to - a;
+            float t = d.sqrMagnitude > 1e-12f ? Mathf.Clamp01(Vector3.Dot(b.m_mid - a, d) / d.sqrMagnitude) : 0f;
+            return (a + d * t - b.m_mid).magnitude <= b.m_ball + reach;
+        }
 
         // Where the segment from o to o + d (box space) enters the box grown by grow, as a fraction; -1 when it doesn't.
         private static float Enter(Vector3 o, Vector3 d, Vector3 half, bool hitFromInside)
@@ -145,7 +172,7 @@ namespace UnityEngine
             float reach = float.IsInfinity(maxDistance) ? 100000f : maxDistance;
             foreach (BoxCollider b in Boxes())
             {
-                if (!Counts(b, mask, q)) continue;
+                if (!Counts(b, mask, q) || !Near(b, origin, origin + dir * reach, 0f)) continue;
                 Matrix4x4 toLocal = ToLocal(b);
                 float t = Enter(toLocal.MultiplyPoint3x4(origin), toLocal.MultiplyVector(dir * reach), b.size * 0.5f, false);
                 if (t < 0f) continue;
@@ -190,9 +217,11 @@ namespace UnityEngine
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
             Vector3 sweep = direction.normalized * maxDistance;
+            Vector3 mid = (point1 + point2) * 0.5f;
+            float spread = radius + (point2 - point1).magnitude * 0.5f;
             foreach (BoxCollider b in Boxes())
             {
-                if (!Counts(b, layerMask, q)) continue;
+                if (!Counts(b, layerMask, q) || !Near(b, mid, mid + sweep, spread)) continue;
                 Matrix4x4 toLocal = ToLocal(b);
                 Vector3 half = Grown(b, radius);
                 Vector3 d = toLocal.MultiplyVector(sweep);
@@ -206,7 +235,7 @@ namespace UnityEngine
         {
             foreach (BoxCollider b in Boxes())
             {
-                if (!Counts(b, layerMask, q)) continue;
+                if (!Counts(b, layerMask, q) || !Near(b, start, end, radius)) continue;
                 Matrix4x4 toLocal = ToLocal(b);
                 Vector3 half = Grown(b, radius);
                 foreach (Vector3 p in Axis(start, end, radius))
