@@ -37,7 +37,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public Vector3 normal;
         public float distance;
         public Collider collider;
         public Transform transform => collider != null ? collider.transform : null;
@@ -176,7 +175,7 @@ namespace UnityEngine
                 Matrix4x4 toLocal = ToLocal(b);
                 float t = Enter(toLocal.MultiplyPoint3x4(origin), toLocal.MultiplyVector(dir * reach), b.size * 0.5f, false);
                 if (t < 0f) continue;
-                hits.Add(new RaycastHit { point = origin + dir * (t * reach), distance = t * reach, collider = b, normal = -dir });
+                hits.Add(new RaycastHit { point = origin + dir * (t * reach), distance = t * reach, collider = b });
             }
             if (!all && hits.Count > 1) hits.Sort((a, c) => a.distance.CompareTo(c.distance));
             return hits;
@@ -267,7 +266,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => m_props.ContainsKey(name);
         public Color GetColor(string name) => m_props.TryGetValue(name, out object v) && v is Color c ? c : default;
         public void SetColor(string name, Color value) => m_props[name] = value;
-        public int GetInt(string name) => m_props.TryGetValue(name, out object v) && v is int i ? i : 0;
         public void SetInt(string name, int value) => m_props[name] = value;
     }
 

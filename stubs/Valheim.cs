@@ -22,7 +22,6 @@ public class ZNetView : MonoBehaviour
     private ZDO m_zdo;
     private void Awake() => m_zdo = new ZDO();
     public bool IsValid() => m_zdo != null;
-    public bool IsOwner() => true;
     public ZDO GetZDO() => m_zdo;
 }
 

@@ -45,6 +45,13 @@ namespace PenPosts.Tests
             Assert.Equal(5, pen.Cap);
             Assert.Equal("home", pen.Title);
             Assert.Null(PenRegistry.ParseSign(w.Sign(UnityEngine.Vector3.one, "Penguins 3")));
+            Assert.Equal(5f, PenRegistry.ParseSign(w.Sign(UnityEngine.Vector3.right, "<color=red>Pen 5</color> Boar 2")).Radius);
+            // A sign this PC may not show is read from what's written; its hover leaves out the sign's own words.
+            Sign hidden = w.Sign(UnityEngine.Vector3.left * 9f, "Pen 4 round Boar 2 yard");
+            hidden.SetViewable(false);
+            Assert.Equal(4f, PenRegistry.ParseSign(hidden).Radius);
+            Assert.Contains("breeding caps for 1 kind", hidden.GetHoverText());
+            Assert.DoesNotContain("yard", hidden.GetHoverText());
         }
     }
 }
