@@ -495,12 +495,8 @@ namespace UnityEngine
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                         if (f.GetValue(c) is Object v && map.TryGetValue(v, out Object mapped)) f.SetValue(c, mapped);
             }
-            if (placed)
-            {
-                copy.transform.SetParent(parent, false);
-                copy.transform.SetPositionAndRotation(position, rotation);
-            }
-            else copy.transform.SetParent(parent, false);
+            copy.transform.SetParent(parent, false);
+            if (placed) copy.transform.SetPositionAndRotation(position, rotation);
             copy.Wake();
             return copy;
         }

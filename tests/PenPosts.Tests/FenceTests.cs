@@ -17,12 +17,6 @@ namespace PenPosts.Tests
         }
 
         // The hover text, read after the plug-in's one-second cache has run out.
-        private static string Hover(World w, Sign sign)
-        {
-            w.Run(1.1f);
-            return sign.GetHoverText();
-        }
-
         private static float Area(string hover)
         {
             var m = Regex.Match(hover, @"fenced area, (\d+) m²");
@@ -39,7 +33,7 @@ namespace PenPosts.Tests
             w.Animal(w.Boar, new Vector3(0f, 0f, 6f));
             Pen pen = w.Measured(sign, 4f);
             Assert.NotNull(pen.Shape);
-            string hover = Hover(w, sign);
+            string hover = w.Hover(sign);
             Assert.InRange(Area(hover), 85f, 110f);
             Assert.Contains("Inside: Boar 2", hover);
         }
@@ -54,7 +48,7 @@ namespace PenPosts.Tests
             if (door) w.Door(new Vector3(0f, 0f, -5.1f));
             Pen pen = w.Measured(sign, 4f);
             Assert.True(pen.Measured);
-            string hover = Hover(w, sign);
+            string hover = w.Hover(sign);
             Assert.Contains(said, hover);
             if (gap > 1f && !door)
             {
@@ -72,7 +66,7 @@ namespace PenPosts.Tests
             PenPostsPlugin.MaxArea.Value = 25f;
             Pen pen = w.Measured(sign, 4f);
             Assert.Null(pen.Shape);
-            Assert.Contains("m radius (the fence encloses more than the max area)", Hover(w, sign));
+            Assert.Contains("m radius (the fence encloses more than the max area)", w.Hover(sign));
         }
 
         [Fact]
@@ -81,11 +75,11 @@ namespace PenPosts.Tests
             var w = Pen(out Sign sign, out _, 2f);
             var plug = w.Wall(new Vector3(-1.2f, 0f, -5.1f), new Vector3(1.2f, 0f, -5.1f));
             Pen pen = w.Measured(sign, 4f);
-            Area(Hover(w, sign));
+            Area(w.Hover(sign));
             Object.Destroy(plug);
             w.Run(6f);
             Assert.Null(pen.Shape);
-            string hover = Hover(w, sign);
+            string hover = w.Hover(sign);
             Assert.DoesNotContain("fenced area", hover);
             Assert.Contains("open fence: ", hover);
         }
@@ -100,7 +94,7 @@ namespace PenPosts.Tests
             Pen pen = PenRegistry.ParseSign(sign);
             Assert.False(pen.Measured);
             Assert.Null(pen.Shape);
-            string hover = Hover(w, sign);
+            string hover = w.Hover(sign);
             Assert.DoesNotContain("fenced area", hover);
             Assert.DoesNotContain("measuring", hover);
         }

@@ -41,12 +41,6 @@ namespace PenPosts.Tests
         private static bool Shown(string name) =>
             UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Any(t => t.name == name);
 
-        private static string Hover(World w, Sign sign)
-        {
-            w.Run(1.1f);
-            return sign.GetHoverText();
-        }
-
         [Fact]
         public void TheKnifeTakesItsDamageFromTheSetting()
         {
@@ -82,18 +76,18 @@ namespace PenPosts.Tests
             var w = World.Start();
             var sign = w.Sign(Vector3.zero, "Pen round");
             w.Animal(w.Boar, new Vector3(12f, 0f, 0f));
-            string text = Hover(w, sign);
+            string text = w.Hover(sign);
             Assert.Contains("10 m radius", text);
             Assert.Contains("No tamed animals inside", text);
             PenPostsPlugin.DefaultRadius.Value = 15f;
-            text = Hover(w, sign);
+            text = w.Hover(sign);
             Assert.Contains("15 m radius", text);
             Assert.Contains("Inside: Boar 1", text);
 
             var big = w.Sign(new Vector3(100f, 0f, 0f), "Pen 50 round");
-            Assert.Contains("40 m radius", Hover(w, big));
+            Assert.Contains("40 m radius", w.Hover(big));
             PenPostsPlugin.MaxRadius.Value = 20f;
-            Assert.Contains("20 m radius", Hover(w, big));
+            Assert.Contains("20 m radius", w.Hover(big));
         }
 
         [Fact]
@@ -104,18 +98,18 @@ namespace PenPosts.Tests
             var sign = w.Sign(Vector3.zero, "Pen");
             w.Player(new Vector3(0f, 0f, -10f));
             float first = w.Measured(sign).Shape.Area;
-            Assert.Contains("fenced area", Hover(w, sign));
+            Assert.Contains("fenced area", w.Hover(sign));
 
             PenPostsPlugin.SmartArea.Value = false;
-            Assert.Contains(": 10 m radius,", Hover(w, sign));
+            Assert.Contains(": 10 m radius,", w.Hover(sign));
             w.Fence(Vector3.zero, 6f);   // built while Smart area is off
             PenPostsPlugin.SmartArea.Value = true;
             Assert.True(w.Measured(sign).Shape.Area < first - 20f);
-            Assert.Contains("fenced area", Hover(w, sign));
+            Assert.Contains("fenced area", w.Hover(sign));
 
             PenPostsPlugin.MaxArea.Value = 25f;
             Assert.Null(w.Measured(sign).Shape);
-            Assert.Contains("10 m radius (the fence encloses more than the max area)", Hover(w, sign));
+            Assert.Contains("10 m radius (the fence encloses more than the max area)", w.Hover(sign));
         }
 
         [Fact]

@@ -248,6 +248,13 @@ namespace PenPosts.Tests
             return PenRegistry.ParseSign(sign);
         }
 
+        /// <summary>The sign's hover text once the plug-in's one-second cache of it has run out.</summary>
+        public string Hover(Sign sign)
+        {
+            Run(1.1f);
+            return sign.GetHoverText();
+        }
+
         public bool Logged(string part) => Lines.Exists(l => l.Contains(part));
 
         public void LogEvent(object sender, LogEventArgs e) => Lines.Add(e.Data?.ToString() ?? "");
