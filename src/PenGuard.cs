@@ -22,7 +22,8 @@ namespace PenPosts
         private const float Every = 0.5f;          // how often the animals are looked at
         private const float Room = 1.5f;           // how far past its pen's edge an animal may stand
         private const float CaveRoom = 3f;         // the same by a dug cave's rough walls (Room by cave walls)
-        private const float YoungReach = 3f;       // a young one first seen this close outside a fence was born on the wrong side
+        private const float YoungReach = 3f;       // a young one first seen this close outside a fence was born on the wrong side...
+        private const float MotherReach = 4f;      // ...when its mother stands inside that pen this close to it
         private const float Alone = 600f;          // how long an animal that keeps getting out is left alone
         private const float BounceWithin = 10f;    // out again this soon after a put-back...
         private const float BounceNear = 1.5f;     // ...this close to where it was taken from...
@@ -70,15 +71,24 @@ namespace PenPosts
         private static readonly HashSet<string> s_freeTold = new HashSet<string>();
         private static int s_movedTold;
 
-        // The game's wander state: the clock that picks the next spot, the spot, and whether it has one.
+        // The game's wander state: the clock that picks the next spot, the spot, and whether it was reached.
         private static readonly AccessTools.FieldRef<BaseAI, float> WanderTimer =
             AccessTools.FieldRefAccess<BaseAI, float>("m_randomMoveUpdateTimer");
 
         private static readonly AccessTools.FieldRef<BaseAI, Vector3> WanderTarget =
             AccessTools.FieldRefAccess<BaseAI, Vector3>("m_randomMoveTarget");
 
-        private static readonly AccessTools.FieldRef<BaseAI, bool> WanderHas =
-            AccessTools.FieldRefAccess<BaseAI, bool>("m_haveRandomTarget");
+        private static readonly AccessTools.FieldRef<BaseAI, bool> WanderReached =
+            AccessTools.FieldRefAccess<BaseAI, bool>("m_reachedRandomMoveTarget");
+
+        // The game's patrol point (protected and private in BaseAI): the spot it wanders round.
+        private delegate bool PatrolGetter(BaseAI ai, out Vector3 point);
+
+        private static readonly PatrolGetter GetPatrolPoint =
+            AccessTools.MethodDelegate<PatrolGetter>(AccessTools.Method(typeof(BaseAI), "GetPatrolPoint"));
+
+        private static readonly Action<BaseAI, Vector3> SetPatrolPoint =
+            AccessTools.MethodDelegate<Action<BaseAI, Vector3>>(AccessTools.Method(typeof(BaseAI), "SetPatrolPoint", new[] { typeof(Vector3) }));
 
         private static bool Holding => PenPostsPlugin.KeepIn.Value && PenPostsPlugin.FlyingLeash.Value > 0f && PenPostsPlugin.CaveFlyers.Value;
 
@@ -95,11 +105,7 @@ namespace PenPosts
             // A big pen's roof is measured a little at a time, once something asked for it.
             foreach (Pen p in PenRegistry.Pens())
             {
-                if (p.Roof != null && !p.Roof.Ready)
-                {
-                    PenRoofs.Of(p);
-                    break;
-                }
+                if (p.Roof != null && !p.Roof.Ready && PenRoofs.Of(p) != null) break;
             }
             float now = Time.time;
             if (now < s_next) return;
@@ -157,6 +163,8 @@ namespace PenPosts
                 if (keep)
                 {
                     Pen inside = InsideOf(s.Pen, pos);
+                    // in another pen (through a gate left open): that pen's only if it's free, or its own is gone
+                    if (inside != s.Pen && Fenced(s.Pen) && !led && !ridden) inside = null;
                     s.In = inside != null;
                     if (s.In)
                     {
@@ -206,12 +214,14 @@ namespace PenPosts
             }
             int look = BounceRules.Look(s.PutAt < 0f ? -1f : now - s.PutAt, Vector3.Distance(pos, s.Taken), Vector3.Distance(pos, s.Put),
                 ref s.Bounces, BounceWithin, BounceNear, BounceFar, Bounces);
+            if (look == BounceRules.Open) s.Bounces = 0;   // no bounce: "in a row" starts again
             if (look == BounceRules.GiveUp)
             {
                 s.AloneUntil = now + Alone;
                 TellFree(c, $"is out of pen {PenRegistry.NameOf(pen)} and left alone for 10 minutes: it was straight back where it was taken from {Bounces} times in a row (something holds it there)");
                 return;
             }
+            if (pen.Cave && !sunk) CaveSpots.TellEscape(c, pen, s.Prev, s.PrevAt, pos, $"{past:0.0} m past the pen's edge");
             s.Taken = pos;
             s.Put = s.Inside;
             s.PutAt = now;
@@ -220,18 +230,31 @@ namespace PenPosts
                 : $"got out of pen {PenRegistry.NameOf(pen)} ({past:0.0} m past its edge) and was put back at its last spot inside");
         }
 
-        // A young one first seen just outside a fence was born on the wrong side of it: it's put inside.
+        // A young one first seen just outside the fence of its mother's pen was born on the wrong side of it: it's put inside.
         private static bool BornOutside(Character c, Seen s, Vector3 pos)
         {
             foreach (Pen p in s_fenced)
             {
-                if (Edge(p.Shape, pos, out int k) > YoungReach || k < 0 || Mathf.Abs(p.Shape.Floor[k] - pos.y) > 2f) continue;
+                if (Edge(p.Shape, pos, out int k) > YoungReach || k < 0 || Mathf.Abs(p.Shape.Floor[k] - pos.y) > 2f || !MotherIn(p, c, pos)) continue;
                 Vector3 spot = CellAt(p.Shape, k);
                 Move(c, spot, $"was born just outside pen {PenRegistry.NameOf(p)} and was put inside");
                 s.Pen = p;
                 s.Inside = spot;
                 s.In = true;
                 return true;
+            }
+            return false;
+        }
+
+        // A tame grown animal whose young it is (its Procreation's offspring), inside the pen and near it.
+        private static bool MotherIn(Pen p, Character young, Vector3 pos)
+        {
+            string kind = Utils.GetPrefabName(young.gameObject);
+            foreach (Character m in Character.GetAllCharacters())
+            {
+                Procreation proc = m != null && m != young && m.IsTamed() && m.GetComponent<Growup>() == null ? m.GetComponent<Procreation>() : null;
+                if (proc != null && proc.m_offspring != null && proc.m_offspring.name == kind
+                    && Vector3.Distance(m.transform.position, pos) <= MotherReach && In(p, m.transform.position)) return true;
             }
             return false;
         }
@@ -287,9 +310,9 @@ namespace PenPosts
                 return;
             }
             Vector3 mid = Middle(pen);
-            if (!s.Patrol || !s.Ai.GetPatrolPoint(out Vector3 at) || (at - mid).sqrMagnitude > 0.01f)
+            if (!s.Patrol || !GetPatrolPoint(s.Ai, out Vector3 at) || (at - mid).sqrMagnitude > 0.01f)
             {
-                s.Ai.SetPatrolPoint(mid);   // the game wanders round its patrol point
+                SetPatrolPoint(s.Ai, mid);   // the game wanders round its patrol point
                 s.Patrol = true;
             }
             float past = Past(pen, pos);
@@ -405,13 +428,8 @@ namespace PenPosts
             }
         }
 
-        /// <summary>The animal as the game shows its name, and where it is.</summary>
-        internal static string NameOf(Character c)
-        {
-            if (c == null) return "?";
-            Vector3 p = c.transform.position;
-            return string.Format("{0} at {1:0}, {2:0}, {3:0}", CreatureNames.Localize(c.m_name), p.x, p.y, p.z);
-        }
+        /// <summary>The animal's name as the game shows it.</summary>
+        internal static string NameOf(Character c) => c == null ? "?" : CreatureNames.Localize(c.m_name);
 
         // --- pens --------------------------------------------------------------------
 
@@ -430,10 +448,14 @@ namespace PenPosts
 
         private static bool In(Pen p, Vector3 pos) => Fenced(p) && p.Shape.Contains(pos) && !PenRoofs.Suspect(p, pos);
 
-        // The middle of a pen, on its floor.
+        // The middle of a pen, on its floor: for a measured one, the cell nearest its centroid.
         private static Vector3 Middle(Pen pen)
         {
-            if (Fenced(pen)) return pen.Shape.Centroid;
+            if (Fenced(pen))
+            {
+                int k = Nearest(pen.Shape, pen.Shape.Centroid, pen.Shape.Size);
+                return k >= 0 ? CellAt(pen.Shape, k) : pen.Shape.Centroid;
+            }
             PenRegistry.Level(pen);
             return new Vector3(pen.Center.x, pen.Floor, pen.Center.z);
         }
@@ -457,11 +479,30 @@ namespace PenPosts
         }
 
         // How far a spot is past a measured floor's edge: from the nearest cell in, less half a cell, with
-        // that cell. With no cell in within Window, from its middle less its reach (and Window at least).
+        // that cell. With no cell in within Window, from the nearest stretch of its outline (and Window at least).
         private static float Edge(PenShape s, Vector3 pos, out int near)
         {
-            near = -1;
-            int cx = s.CellX(pos.x), cz = s.CellZ(pos.z), w = Mathf.RoundToInt(Window / Cell);
+            near = Nearest(s, pos, Mathf.RoundToInt(Window / Cell));
+            if (near >= 0)
+            {
+                Vector3 d = CellAt(s, near) - pos;
+                return Mathf.Max(0f, Mathf.Sqrt(d.x * d.x + d.z * d.z) - Cell * 0.5f);
+            }
+            float best = float.MaxValue;
+            foreach (KeyValuePair<Vector3, Vector3> run in s.Outline)
+            {
+                Vector3 a = run.Key, ab = run.Value - a;
+                float t = Mathf.Clamp01(((pos.x - a.x) * ab.x + (pos.z - a.z) * ab.z) / (ab.x * ab.x + ab.z * ab.z));
+                float dx = a.x + ab.x * t - pos.x, dz = a.z + ab.z * t - pos.z;
+                best = Mathf.Min(best, dx * dx + dz * dz);
+            }
+            return Mathf.Max(Window, Mathf.Sqrt(best));
+        }
+
+        // The cell in with a floor nearest a spot (its height aside), among those up to w cells from it; -1 if none.
+        private static int Nearest(PenShape s, Vector3 pos, int w)
+        {
+            int near = -1, cx = s.CellX(pos.x), cz = s.CellZ(pos.z);
             float best = float.MaxValue;
             for (int j = Mathf.Max(0, cz - w); j <= Mathf.Min(s.Size - 1, cz + w); j++)
             {
@@ -477,9 +518,7 @@ namespace PenPosts
                     }
                 }
             }
-            if (near >= 0) return Mathf.Max(0f, Mathf.Sqrt(best) - Cell * 0.5f);
-            float fx = pos.x - s.Centroid.x, fz = pos.z - s.Centroid.z;
-            return Mathf.Max(Window, Mathf.Sqrt(fx * fx + fz * fz) - s.Reach);
+            return near;
         }
 
         private static Vector3 CellAt(PenShape s, int k) =>
@@ -512,7 +551,7 @@ namespace PenPosts
         private static void Wander(BaseAI ai, Vector3 spot)
         {
             WanderTarget(ai) = spot;
-            WanderHas(ai) = true;
+            WanderReached(ai) = false;
             WanderTimer(ai) = ai.m_randomMoveInterval + Time.deltaTime;
         }
 
@@ -531,7 +570,8 @@ namespace PenPosts
         private static void TellFree(Character c, string why)
         {
             if (s_freeTold.Count >= 12 || !s_freeTold.Add(c.GetInstanceID() + "|" + why)) return;
-            PenPostsPlugin.Log?.LogInfo($"{NameOf(c)} {why}.");
+            Vector3 p = c.transform.position;
+            PenPostsPlugin.Log?.LogInfo($"{NameOf(c)} at {p.x:0}, {p.y:0}, {p.z:0} {why}.");
         }
     }
 }

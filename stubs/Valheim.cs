@@ -287,7 +287,7 @@ public class BaseAI : MonoBehaviour
     protected Tameable m_tamable;
     private float m_randomMoveUpdateTimer;
     private Vector3 m_randomMoveTarget;
-    private bool m_haveRandomTarget;
+    private bool m_reachedRandomMoveTarget;
     private bool m_patrol;
     private Vector3 m_patrolPoint;
     private bool m_alerted;
@@ -303,10 +303,10 @@ public class BaseAI : MonoBehaviour
 
     public bool IsAlerted() => m_alerted;
     public void SetAlerted(bool alerted) => m_alerted = alerted;
-    public void SetPatrolPoint(Vector3 point) { m_patrol = true; m_patrolPoint = point; }
+    private void SetPatrolPoint(Vector3 point) { m_patrol = true; m_patrolPoint = point; }
     public void ResetPatrolPoint() => m_patrol = false;
 
-    public bool GetPatrolPoint(out Vector3 point)
+    protected bool GetPatrolPoint(out Vector3 point)
     {
         point = m_patrolPoint;
         return m_patrol;
@@ -333,9 +333,9 @@ public class BaseAI : MonoBehaviour
             if ((snapToGround || m_character.IsFlying()) && ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(target, out float ground))
                 target.y = m_character.IsFlying() ? ground + 2f + (float)s_random.NextDouble() * 4f : ground;
             m_randomMoveTarget = target;
-            m_haveRandomTarget = true;
+            m_reachedRandomMoveTarget = false;
         }
-        if (m_haveRandomTarget) MoveTowards(m_randomMoveTarget, dt);
+        if (!m_reachedRandomMoveTarget) MoveTowards(m_randomMoveTarget, dt);
     }
 
     private static readonly int Solid = LayerMask.GetMask("Default", "static_solid", "piece", "terrain");
@@ -347,13 +347,17 @@ public class BaseAI : MonoBehaviour
         Vector3 to = target - from;
         if (!m_character.IsFlying()) to.y = 0f;
         float step = m_speed * dt;
-        if (to.magnitude < 0.05f) return;
+        if (to.magnitude < 0.05f)
+        {
+            m_reachedRandomMoveTarget = true;
+            return;
+        }
         Vector3 next = from + (to.magnitude <= step ? to : to.normalized * step);
         if (!m_character.IsFlying())
         {
             if (Physics.Linecast(from + Vector3.up * 0.5f, next + Vector3.up * 0.5f, Solid, QueryTriggerInteraction.Ignore))
             {
-                m_haveRandomTarget = false;
+                m_reachedRandomMoveTarget = true;   // as far as it gets
                 return;
             }
             if (Physics.Raycast(next + Vector3.up, Vector3.down, out RaycastHit floor, 3f, Solid, QueryTriggerInteraction.Ignore))

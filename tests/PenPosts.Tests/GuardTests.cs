@@ -9,6 +9,15 @@ namespace PenPosts.Tests
     {
         private static readonly AccessTools.FieldRef<BaseAI, Vector3> Target = AccessTools.FieldRefAccess<BaseAI, Vector3>("m_randomMoveTarget");
 
+        // BaseAI.GetPatrolPoint, protected in the game.
+        private static bool Patrol(BaseAI ai, out Vector3 point)
+        {
+            object[] args = { null };
+            bool has = (bool)AccessTools.Method(typeof(BaseAI), "GetPatrolPoint").Invoke(ai, args);
+            point = (Vector3)args[0];
+            return has;
+        }
+
         // A fence 8 m across round the origin (inner faces at ±4, outer at ±4.2), its sign and the player, measured.
         private static Pen Fenced(World w)
         {
@@ -51,6 +60,20 @@ namespace PenPosts.Tests
             Assert.Equal(6.2f, At(led).z, 3);
             Assert.Equal(6.2f, At(ridden).z, 3);
             Assert.True(w.Logged("free to go: it follows someone") && w.Logged("free to go: it carries a rider"));
+
+            // Through a gate left open into the pen next to it: put back in its own.
+            w.Fence(new Vector3(40f, 0f, 0f), 8f, 2f);
+            w.Door(new Vector3(40f, 0f, -4.1f));
+            w.Wall(new Vector3(35.9f, 0f, -4.1f), new Vector3(35.9f, 0f, -12.3f));
+            w.Wall(new Vector3(35.9f, 0f, -12.3f), new Vector3(44.1f, 0f, -12.3f));
+            w.Wall(new Vector3(44.1f, 0f, -12.3f), new Vector3(44.1f, 0f, -4.1f));
+            Pen own = w.Measured(w.Sign(new Vector3(40f, 1f, 0f), "Pen"));
+            Pen next = w.Measured(w.Sign(new Vector3(40f, 1f, -8.2f), "Pen"));
+            var gated = w.Animal(w.Boar, new Vector3(41f, 0f, 1f));
+            w.Run(1f);
+            Put(gated, 41f, 0f, -7f);
+            w.Run(1f);
+            Assert.True(next.Shape.Contains(new Vector3(41f, 0f, -7f)) && own.Shape.Contains(At(gated)));
 
             // Sunk into the floor (with Catch falling animals off, so that only the pen puts it back).
             PenPostsPlugin.CatchFalling.Value = false;
@@ -148,7 +171,7 @@ namespace PenPosts.Tests
             Assert.Equal(-6.2f, At(boar).z, 3);
             Put(boar, 1f, 0f, -8.2f);
             w.Run(1f);
-            Assert.True(pen.Shape.Contains(At(boar)));
+            Assert.True(pen.Shape.Contains(At(boar)) && w.Logged("Where Boar got out of cave pen"));
             PenPostsPlugin.CaveRoom.Value = false;
             Put(boar, 1f, 0f, -6.2f);
             w.Run(1f);
@@ -158,7 +181,7 @@ namespace PenPosts.Tests
             Put(drake, -1f, 7f, -1f);
             w.Run(1f);
             Assert.True(pen.Shape.Contains(At(drake)));
-            Assert.True(w.Logged("got out of cave pen"));
+            Assert.True(w.Logged("Where Drake got out of cave pen"));
             // Its head in the rock (over 5): moved down out of it before Hearth Below's check, not far.
             Put(drake, -1f, 4.4f, -1f);
             PlayerLoop.Frame();
@@ -243,11 +266,23 @@ namespace PenPosts.Tests
             Put(drake, 80f, 3f, 0f);
             w.Run(1f);
             Assert.Equal(80f, At(drake).x);
-            Assert.False(ai.GetPatrolPoint(out _));
+            Assert.False(Patrol(ai, out _));
             Put(drake, 41f, 3f, 40f);                        // stops following over the other pen
             ai.SetFollowTarget(null);
             w.Run(1f);
-            Assert.True(ai.GetPatrolPoint(out Vector3 p) && p.x == 40f && p.z == 40f);
+            Assert.True(Patrol(ai, out Vector3 p) && p.x == 40f && p.z == 40f);
+
+            // A long pen (40 by 4 m): 60 m off its long side is far past the leash, though not far past its middle less its reach.
+            w.Wall(new Vector3(-20.1f, 0f, 97.9f), new Vector3(20.1f, 0f, 97.9f));
+            w.Wall(new Vector3(20.1f, 0f, 97.9f), new Vector3(20.1f, 0f, 102.1f));
+            w.Wall(new Vector3(20.1f, 0f, 102.1f), new Vector3(-20.1f, 0f, 102.1f));
+            w.Wall(new Vector3(-20.1f, 0f, 102.1f), new Vector3(-20.1f, 0f, 97.9f));
+            Pen pen = w.Measured(w.Sign(new Vector3(15f, 1f, 100f), "Pen"));
+            Put(drake, 15f, 3f, 100f);
+            w.Run(1f);
+            Put(drake, 15f, 3f, 162.5f);
+            w.Run(1f);
+            Assert.True(pen.Shape.FloorAt(At(drake), out _));
         }
     }
 }
