@@ -116,7 +116,8 @@ namespace HearthBelow.VoxelMagic
             if (!TrySampleSolid(p + Vector3.up, out bool solid)) return true;
             for (float up = 0.25f; solid && up <= 4f; up += 0.25f)
             {
-                if (TrySampleSolid(p + Vector3.up * (1f + up), out bool rock) && !rock)
+                // Open: a dug space, or over the land's height (where the sampler no longer answers).
+                if (!TrySampleSolid(p + Vector3.up * (1f + up), out bool rock) || !rock)
                 {
                     __instance.transform.position = p + Vector3.up * up;
                     break;
