@@ -19,12 +19,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -32,14 +30,7 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency)
-        {
-            DependencyGUID = guid;
-            Flags = flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -55,7 +46,7 @@ namespace BepInEx
             var info = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException("Can't create an instance of " + GetType().FullName
                     + " because it inherits from BaseUnityPlugin and the BepInPlugin attribute is missing.");
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
             Logger = global::BepInEx.Logging.Logger.CreateLogSource(info.Name);
         }
 
@@ -81,7 +72,6 @@ namespace BepInEx
 
             public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
             public override int GetHashCode() => HashCode.Combine(StringComparer.Ordinal.GetHashCode(Section), StringComparer.Ordinal.GetHashCode(Key));
-            public override string ToString() => Section + "." + Key;
         }
 
         public class ConfigDescription
@@ -102,7 +92,6 @@ namespace BepInEx
 
             public Type ValueType { get; }
             public abstract object Clamp(object value);
-            public abstract bool IsValid(object value);
 
             /// <summary>The "# Acceptable ..." comment line written above the setting, or null.</summary>
             internal virtual string DescriptionLine => null;
@@ -129,25 +118,21 @@ namespace BepInEx
                 return value;
             }
 
-            public override bool IsValid(object value) => value is T && MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
             internal override string DescriptionLine => "# Acceptable value range: From "
                 + ConfigEntryBase.Serialize(MinValue, typeof(T)) + " to " + ConfigEntryBase.Serialize(MaxValue, typeof(T));
         }
 
         public abstract class ConfigEntryBase
         {
-            private protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription configDescription)
+            private protected ConfigEntryBase(ConfigFile configFile, Type settingType, object defaultValue, ConfigDescription configDescription)
             {
                 ConfigFile = configFile;
-                Definition = definition;
                 SettingType = settingType;
                 DefaultValue = defaultValue;
                 Description = configDescription ?? new ConfigDescription("");
             }
 
             public ConfigFile ConfigFile { get; }
-            public ConfigDefinition Definition { get; }
             public ConfigDescription Description { get; }
             public Type SettingType { get; }
             public object DefaultValue { get; }
@@ -229,8 +214,8 @@ namespace BepInEx
         {
             private T _value;
 
-            internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription, T value)
-                : base(configFile, definition, typeof(T), defaultValue, configDescription)
+            internal ConfigEntry(ConfigFile configFile, T defaultValue, ConfigDescription configDescription, T value)
+                : base(configFile, typeof(T), defaultValue, configDescription)
             {
                 _value = ClampValue(value);
             }
@@ -274,17 +259,16 @@ namespace BepInEx
             private readonly object _lock = new object();
             private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
 
-            public ConfigFile(string configPath, bool saveOnInit)
+            public ConfigFile(string configPath)
             {
                 if (configPath == null) throw new ArgumentNullException(nameof(configPath));
                 ConfigFilePath = Path.GetFullPath(configPath);
                 OrphanedEntries = new Dictionary<ConfigDefinition, string>();
                 if (File.Exists(ConfigFilePath)) Read();
-                else if (saveOnInit) Save();
             }
 
             public string ConfigFilePath { get; }
-            public bool SaveOnConfigSet { get; set; } = true;
+            public bool SaveOnConfigSet { get; } = true;
 
             /// <summary>Every setting read from the file that nothing has bound yet, as its text.</summary>
             protected internal Dictionary<ConfigDefinition, string> OrphanedEntries { get; }
@@ -312,7 +296,7 @@ namespace BepInEx
                         if (ConfigEntryBase.TryParse(text, typeof(T), out object parsed)) value = (T)parsed;
                         OrphanedEntries.Remove(definition);
                     }
-                    entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription, value);
+                    entry = new ConfigEntry<T>(this, defaultValue, configDescription, value);
                     _entries.Add(definition, entry);
                 }
                 if (SaveOnConfigSet) Save();
@@ -420,10 +404,8 @@ namespace BepInEx
             public event EventHandler<LogEventArgs> LogEvent;
 
             public void Log(LogLevel level, object data) => LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
-            public void LogFatal(object data) => Log(LogLevel.Fatal, data);
             public void LogError(object data) => Log(LogLevel.Error, data);
             public void LogWarning(object data) => Log(LogLevel.Warning, data);
-            public void LogMessage(object data) => Log(LogLevel.Message, data);
             public void LogInfo(object data) => Log(LogLevel.Info, data);
             public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
@@ -497,19 +479,16 @@ namespace BepInEx
             public TextWriter LogWriter { get; private set; }
 
             /// <summary>localPath is relative to Paths.BepInExRootPath (or absolute).</summary>
-            public DiskLogListener(string localPath,
-                LogLevel displayedLogLevel = LogLevel.Info | LogLevel.Message | LogLevel.Warning | LogLevel.Error | LogLevel.Fatal,
-                bool appendLog = false)
+            public DiskLogListener(string localPath)
             {
-                DisplayedLogLevel = displayedLogLevel;
                 string path = Path.Combine(global::BepInEx.Paths.BepInExRootPath, localPath);
                 string dir = Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                var stream = new FileStream(path, appendLog ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+                var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
                 LogWriter = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
             }
 
-            public LogLevel DisplayedLogLevel { get; set; }
+            public LogLevel DisplayedLogLevel { get; } = LogLevel.Info | LogLevel.Message | LogLevel.Warning | LogLevel.Error | LogLevel.Fatal;
 
             public void LogEvent(object sender, LogEventArgs eventArgs)
             {
@@ -551,15 +530,6 @@ namespace BepInEx
                 }
                 var go = new UnityEngine.GameObject("BepInEx_Manager");
                 return go.AddComponent<T>();
-            }
-
-            public static void Unload()
-            {
-                lock (Logger.Listeners)
-                    foreach (var listener in s_listeners) Logger.Listeners.Remove(listener);
-                foreach (var listener in s_listeners) listener.Dispose();
-                s_listeners.Clear();
-                s_started = false;
             }
         }
     }

@@ -28,7 +28,7 @@ namespace HerdBellMod
 {
     public class HerdBellPlugin
     {
-        private static readonly ConfigFile Config = new ConfigFile(Path.Combine(Paths.ConfigPath, "HerdBell.cfg"), false);
+        private static readonly ConfigFile Config = new ConfigFile(Path.Combine(Paths.ConfigPath, "HerdBell.cfg"));
         public static ConfigEntry<bool> RequireFed = Config.Bind("General", "Require fed", true, "Animals make products only while fed.");
         public static ConfigEntry<int> MaxStored = Config.Bind("General", "Max stored", 5, "Products an animal holds before the bell collects them.");
     }

@@ -13,7 +13,7 @@ namespace UnityEngine
         private static readonly string[] Names = new string[32];
         static LayerMask()
         {
-            Names[0] = "Default"; Names[9] = "character"; Names[10] = "piece"; Names[11] = "terrain";
+            Names[0] = "Default"; Names[10] = "piece"; Names[11] = "terrain";
             Names[15] = "static_solid"; Names[16] = "Default_small"; Names[28] = "vehicle";
         }
 
@@ -39,7 +39,6 @@ namespace UnityEngine
         public Vector3 point;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Collider : Component
@@ -298,7 +297,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         public Material[] sharedMaterials = new Material[0];
         public Material sharedMaterial
         {

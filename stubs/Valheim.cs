@@ -98,7 +98,7 @@ public class InventoryGui { public static bool m_open; public static bool IsVisi
 public class Chat { public static Chat instance; public bool m_focus; public bool HasFocus() => m_focus; }
 
 // --- building ---
-public class Piece : MonoBehaviour { public string m_name = ""; }
+public class Piece : MonoBehaviour { }
 public class Door : MonoBehaviour { }
 
 public class WearNTear : MonoBehaviour
@@ -125,7 +125,6 @@ public class PrivateArea : MonoBehaviour
 
 public class Sign : MonoBehaviour
 {
-    public string m_name = "Sign";
     public string m_defaultText = "";
     private ZNetView m_nview;
     private bool m_isViewable = true;
@@ -157,7 +156,6 @@ public class ItemDrop : MonoBehaviour
 
         public class SharedData
         {
-            public string m_name = "";
             public HitData.DamageTypes m_damages;
             public bool m_tamedOnly;
         }
