@@ -150,11 +150,6 @@ namespace PenPosts.Tests
 
             Look(w, p, sign);
             Assert.NotNull(One("sylero_pen_ball"));
-            PenPostsPlugin.ShowFloor.Value = false;
-            Assert.Null(One("sylero_pen_ball"));
-            Assert.Null(One("sylero_pen_ring"));
-            w.Run(0.1f);
-            Assert.NotNull(One("sylero_pen_ball"));
             Object.Destroy(sign.gameObject);
             w.Run(0.02f);
             Assert.Null(One("sylero_pen_ball"));

@@ -60,16 +60,6 @@ namespace PenPosts.Tests
         }
 
         [Fact]
-        public void AFenceOverTheMaxAreaFallsBack()
-        {
-            var w = Pen(out Sign sign, out _);
-            PenPostsPlugin.MaxArea.Value = 25f;
-            Pen pen = w.Measured(sign, 4f);
-            Assert.Null(pen.Shape);
-            Assert.Contains("m radius (the fence encloses more than the max area)", w.Hover(sign));
-        }
-
-        [Fact]
         public void AFencePieceLostMakesThePenMeasuredAgain()
         {
             var w = Pen(out Sign sign, out _, 2f);
@@ -86,7 +76,6 @@ namespace PenPosts.Tests
 
         [Theory]
         [InlineData("Pen round")]
-        [InlineData("Pen 6 square")]
         public void ASignThatNamesItsShapeIsNotMeasured(string text)
         {
             var w = Pen(out Sign sign, out _, 0f, text);

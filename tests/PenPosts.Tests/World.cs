@@ -41,6 +41,8 @@ namespace PenPosts.Tests
             HerdBellMod.HerdBellPlugin.RequireFed.Value = true;
             HerdBellMod.HerdBellPlugin.MaxStored.Value = 5;
             ForgetTold();
+            // The previous world's folder goes, unless it holds the run's LogOutput.log (the chainloader keeps it open).
+            if (s_current != null && !File.Exists(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"))) Directory.Delete(Paths.BepInExRootPath, true);
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "penposts-tests", Guid.NewGuid().ToString("N"));
             if (config != null)
             {
