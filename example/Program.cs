@@ -22,6 +22,7 @@ internal static class Program
         GameObject boar = Creature("Boar", "$enemy_boar", piggy);
         GameObject door = GameObject.Prefab("wood_door");
         Box(door, new Vector3(0f, 1f, 0f), new Vector3(1.6f, 2f, 0.1f), "piece");
+        door.AddComponent<Door>();
         scene.m_prefabs.AddRange(new[] { boar, piggy, door });
 
         // The ground, and a 10 m by 10 m fence round the middle with a door in its south side.
