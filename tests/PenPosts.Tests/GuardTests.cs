@@ -10,13 +10,8 @@ namespace PenPosts.Tests
         private static readonly AccessTools.FieldRef<BaseAI, Vector3> Target = AccessTools.FieldRefAccess<BaseAI, Vector3>("m_randomMoveTarget");
 
         // BaseAI.GetPatrolPoint, protected in the game.
-        private static bool Patrol(BaseAI ai, out Vector3 point)
-        {
-            object[] args = { null };
-            bool has = (bool)AccessTools.Method(typeof(BaseAI), "GetPatrolPoint").Invoke(ai, args);
-            point = (Vector3)args[0];
-            return has;
-        }
+        private delegate bool PatrolOf(BaseAI ai, out Vector3 point);
+        private static readonly PatrolOf Patrol = AccessTools.MethodDelegate<PatrolOf>(AccessTools.Method(typeof(BaseAI), "GetPatrolPoint"));
 
         // A fence 8 m across round the origin (inner faces at ±4, outer at ±4.2), its sign and the player, measured.
         private static Pen Fenced(World w)
