@@ -268,7 +268,6 @@ namespace BepInEx
             }
 
             public string ConfigFilePath { get; }
-            public bool SaveOnConfigSet { get; } = true;
 
             /// <summary>Every setting read from the file that nothing has bound yet, as its text.</summary>
             protected internal Dictionary<ConfigDefinition, string> OrphanedEntries { get; }
@@ -299,7 +298,7 @@ namespace BepInEx
                     entry = new ConfigEntry<T>(this, defaultValue, configDescription, value);
                     _entries.Add(definition, entry);
                 }
-                if (SaveOnConfigSet) Save();
+                Save();
                 return entry;
             }
 
@@ -349,7 +348,7 @@ namespace BepInEx
             internal void OnSettingChanged(ConfigEntryBase changed)
             {
                 SettingChanged?.Invoke(this, new SettingChangedEventArgs(changed));
-                if (SaveOnConfigSet) Save();
+                Save();
             }
         }
     }
@@ -512,7 +511,6 @@ namespace BepInEx
         /// <summary>The host's part: starts a plug-in the way BepInEx does at game start.</summary>
         public static class Chainloader
         {
-            private static readonly List<ILogListener> s_listeners = new List<ILogListener>();
             private static bool s_started;
 
             /// <summary>No console listener (set before the first Load).</summary>
@@ -523,10 +521,11 @@ namespace BepInEx
                 if (!s_started)
                 {
                     s_started = true;
-                    if (!Quiet) s_listeners.Add(new ConsoleLogListener());
-                    s_listeners.Add(new DiskLogListener("LogOutput.log"));
                     lock (Logger.Listeners)
-                        foreach (var listener in s_listeners) Logger.Listeners.Add(listener);
+                    {
+                        if (!Quiet) Logger.Listeners.Add(new ConsoleLogListener());
+                        Logger.Listeners.Add(new DiskLogListener("LogOutput.log"));
+                    }
                 }
                 var go = new UnityEngine.GameObject("BepInEx_Manager");
                 return go.AddComponent<T>();

@@ -16,7 +16,6 @@ namespace PenPosts.Tests
             return w;
         }
 
-        // The hover text, read after the plug-in's one-second cache has run out.
         private static float Area(string hover)
         {
             var m = Regex.Match(hover, @"fenced area, (\d+) m²");
