@@ -158,8 +158,10 @@ internal static class FullPens
 
     /// <summary>Whether this hungry tamed animal should be kept from eating.
     /// A saddled animal never is. Inside pens only, the animal fasts when its
-    /// pen is full; with OutsidePens on, when its surroundings are crowded.
-    /// Either way an animal a herd bell can still collect from keeps eating.</summary>
+    /// pen is full; with OutsidePens on, when its surroundings are crowded or
+    /// it has no Procreation (a young one still growing, or a tame kind that
+    /// never breeds), as that setting says. Either way an animal a herd bell
+    /// can still collect from keeps eating.</summary>
     private static bool Decide(MonsterAI ai)
     {
         Tameable tame = AiTameable(ai);
