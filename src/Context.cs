@@ -22,12 +22,12 @@ namespace PenPosts
             if (pen.Caps?.Kinds.Count > 0 && proc != null)
             {
                 var ch  = proc.GetComponent<Character>();
-                var got = ch != null ? CreatureNames.Localize(ch.m_name) : null;
+                var shown = ch != null ? CreatureNames.Localize(ch.m_name) : null;
                 // The caps' own matching: the animal's shown name, its prefab name,
                 // and its young's names.
                 string prefab = Utils.GetPrefabName(proc.gameObject);
-                int kind = PenText.KindCap(pen.Caps, CreatureNames.Ready() ? CreatureNames.Is : null, new[] { got, prefab }, YoungNames(proc, prefab));
-                TellCap(pen, proc, got, prefab, kind, whole);
+                int kind = PenText.KindCap(pen.Caps, CreatureNames.Ready() ? CreatureNames.Is : null, new[] { shown, prefab }, YoungNames(proc, prefab));
+                TellCap(pen, proc, shown, prefab, kind, whole);
                 if (kind > 0) return kind;
             }
             return whole;

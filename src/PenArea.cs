@@ -39,15 +39,15 @@ namespace PenPosts
         /// <summary>Show this pen's area (if it has one) again, for the next while.</summary>
         public static void Keep(Pen pen, float seconds)
         {
-            float seen = Time.time + seconds;
+            float until = Time.time + seconds;
             View existing = Views.Find(v => v.Sign == pen.Sign);
             if (existing != null)
             {
-                if (existing.Until < seen) existing.Until = seen;
+                if (existing.Until < until) existing.Until = until;
                 return;
             }
             View view = Show(pen);
-            view.Until = seen;
+            view.Until = until;
             Views.Add(view);
         }
 
@@ -118,12 +118,12 @@ namespace PenPosts
                     c.a *= fade;
                     v.BallMaterial.color = c;
                 }
-                for (int i2 = 0; i2 < v.Faded.Count; i2++)
+                for (int j = 0; j < v.Faded.Count; j++)
                 {
-                    if (v.Faded[i2] == null) continue;
-                    Color c = v.FadedColor[i2];
+                    if (v.Faded[j] == null) continue;
+                    Color c = v.FadedColor[j];
                     c.a *= fade;
-                    v.Faded[i2].color = c;
+                    v.Faded[j].color = c;
                 }
             }
         }
@@ -554,8 +554,8 @@ namespace PenPosts
                             b.Append($" (it climbs {shape.MaxY - shape.MinY:0.0} m; the highest part is {PenShapes.Where(pen.Sign.transform.position, where)}, a stair, ramp or slope counts as floor)");
                         }
                     }
-                    int plugged = System.Linq.Enumerable.Count(pen.Gaps, g => !g.Plugged), open = pen.Gaps.Count - plugged;
-                    if (plugged > 0 || open > 0) b.Append($", {plugged} opening{(plugged == 1 ? "" : "s")} and {open} small gap{(open == 1 ? "" : "s")} ignored");
+                    int openings = System.Linq.Enumerable.Count(pen.Gaps, g => !g.Plugged), ignored = pen.Gaps.Count - openings;
+                    if (openings > 0 || ignored > 0) b.Append($", {openings} opening{(openings == 1 ? "" : "s")} and {ignored} small gap{(ignored == 1 ? "" : "s")} ignored");
                 }
                 b.Append("; ").Append(how);
                 if (how.StartsWith("band", System.StringComparison.Ordinal))

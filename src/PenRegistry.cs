@@ -282,13 +282,13 @@ namespace PenPosts {
         if (!ShownAsWritten(pen.Sign)) return;   // this PC filtered what it shows
         pen.ToldAs = pen.ReadAs;      // only once certain — a filtered sign reads again later
         bool names = pen.ReadAs >= 2, shared = (pen.ReadAs & 1) != 0;
-        string how = Tags.Replace((Written(pen.Sign) ?? ""), "").Replace('\n', ' ').Replace('\r', ' ').Trim();
-        if (how.Length > 60) how = how.Substring(0, 60) + "...";
-        if (!s_readTold.Add(how + "|" + pen.ReadAs)) return;   // same words on another sign
+        string words = Tags.Replace((Written(pen.Sign) ?? ""), "").Replace('\n', ' ').Replace('\r', ' ').Trim();
+        if (words.Length > 60) words = words.Substring(0, 60) + "...";
+        if (!s_readTold.Add(words + "|" + pen.ReadAs)) return;   // same words on another sign
         string caps = pen.Caps.Kinds.Count == 0 ? "none"
           : string.Join(", ", pen.Caps.Kinds.Select(k => string.Format("'{0}' {1}", k.Key, k.Value)
             + (names ? (CreatureNames.Shown(k.Key) != null ? " (" + CreatureNames.Shown(k.Key) + ")" : " (no creature has that name)") : "")));
-        PenPostsPlugin.Log?.LogInfo("Pen sign \"" + how + "\" read: title '" + pen.Title + "', breeding caps by kind: " + caps
+        PenPostsPlugin.Log?.LogInfo("Pen sign \"" + words + "\" read: title '" + pen.Title + "', breeding caps by kind: " + caps
           + (pen.Caps.Cap > 0 ? (pen.Caps.Kinds.Count > 0 ? string.Format(", every other kind {0}", pen.Caps.Cap) : string.Format(", every kind {0}", pen.Caps.Cap)) : "")
           + (names ? string.Format(" (as the game names its {0} creatures", CreatureNames.Count) : " (the creatures' names aren't known yet")
           + (shared ? "; creatures named one after another before a number all take it)."

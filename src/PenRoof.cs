@@ -130,14 +130,14 @@ namespace PenPosts
             var cell = new int[width * height];
             var gap = new float[width * height];
             for (int i = 0; i < cell.Length; i++) { cell[i] = -1; gap[i] = float.MaxValue; }
-            float hh = (step - 1) * 0.5f;              // from a reading's corner to the middle of the block of cells it stands for
+            float half = (step - 1) * 0.5f;            // from a reading's corner to the middle of the block of cells it stands for
             var todo = new List<int>();
             var floorSpread = new List<float>();
             for (int i = 0; i < s.In.Length; i++)      // each block is read at its floor cell nearest the block's middle; with step 1, every cell reads itself
             {
                 if (!s.In[i] || float.IsNaN(s.Floor[i])) continue;
                 int gx = i % n - minX, gz = i / n - minZ, cx = gx / step, cz = gz / step, bin = cz * width + cx;
-                float d = Mathf.Abs(gx - (cx * step + hh)) + Mathf.Abs(gz - (cz * step + hh));
+                float d = Mathf.Abs(gx - (cx * step + half)) + Mathf.Abs(gz - (cz * step + half));
                 if (d < gap[bin]) { gap[bin] = d; cell[bin] = i; }
             }
             foreach (int i in cell)
@@ -152,23 +152,23 @@ namespace PenPosts
             if (mode == 2)
             {
                 // basement: the ground at eight places in a ring a little past the floor's edge
-                float fx = 0.5f;
-                float cocx = (s.Centroid.x - s.OriginX) / fx, cocz = (s.Centroid.z - s.OriginZ) / fx;
-                var amt = new float[8];
+                float cellSize = 0.5f;
+                float midX = (s.Centroid.x - s.OriginX) / cellSize, midZ = (s.Centroid.z - s.OriginZ) / cellSize;
+                var around = new float[8];
                 for (int k = 0; k < 8; k++)
                 {
-                    float th = k * (Mathf.PI / 4f);
-                    float ca = Mathf.Cos(th), sa = Mathf.Sin(th);
-                    float edge = RoofRules.EdgeAlong(s.In, n, cocx, cocz, ca, sa, n);
-                    amt[k] = float.NaN;
+                    float angle = k * (Mathf.PI / 4f);
+                    float dx = Mathf.Cos(angle), dz = Mathf.Sin(angle);
+                    float edge = RoofRules.EdgeAlong(s.In, n, midX, midZ, dx, dz, n);
+                    around[k] = float.NaN;
                     if (edge < 0f || ZoneSystem.instance == null) continue;   // nothing there, or no ground to ask
-                    float ex = edge + 0.5f + EdgePast / fx;                     // half a cell past the floor's edge, plus EdgePast
-                    var probe = new Vector3(s.OriginX + (cocx + ca * ex) * fx, r.FloorMid, s.OriginZ + (cocz + sa * ex) * fx);
-                    if (ZoneSystem.instance.GetGroundHeight(probe, out float g)) amt[k] = g;
+                    float along = edge + 0.5f + EdgePast / cellSize;            // half a cell past the floor's edge, plus EdgePast
+                    var probe = new Vector3(s.OriginX + (midX + dx * along) * cellSize, r.FloorMid, s.OriginZ + (midZ + dz * along) * cellSize);
+                    if (ZoneSystem.instance.GetGroundHeight(probe, out float g)) around[k] = g;
                 }
-                r.RingHigh = RoofRules.CountAbove(amt, r.FloorMid, DugDepth, out _);
-                r.LandAround = RoofRules.Middle(amt);
-                r.RingHigh7 = RoofRules.DugIn(r.RingHigh, amt.Length);
+                r.RingHigh = RoofRules.CountAbove(around, r.FloorMid, DugDepth, out _);
+                r.LandAround = RoofRules.Middle(around);
+                r.RingHigh7 = RoofRules.DugIn(r.RingHigh, around.Length);
                 if (!r.RingHigh7) { r.Ready = true; r.Took = (float)sw.Elapsed.TotalMilliseconds; return r; }   // not even a basement
                 r.BuiltFrom = r.LandAround - BuiltBelow;
             }

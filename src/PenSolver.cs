@@ -105,21 +105,21 @@ namespace PenPosts
                 return;
             }
 
-            PenFill.Gap g2 = _tries[_tryIndex];
+            PenFill.Gap tried = _tries[_tryIndex];
             if (closedHere != null)
             {
                 // Shutting this gap closed it: plug it if narrow enough, else leave it as the opening.
                 Fill.Try(null);
-                if (g2.Width <= PlugWidth)
+                if (tried.Width <= PlugWidth)
                 {
-                    g2.Plugged = true;
-                    Fill.Plug(g2.Edges);
-                    Plugged.Add(g2);
+                    tried.Plugged = true;
+                    Fill.Plug(tried.Edges);
+                    Plugged.Add(tried);
                     Closed = closedHere;
                 }
                 else
                 {
-                    Opening = g2;
+                    Opening = tried;
                 }
                 Finished = true;
                 return;

@@ -173,9 +173,9 @@ namespace PenPosts
             if (inside == null || size <= 0) return edge;
             for (float d = 0f; d <= maxCells; d += 0.5f)
             {
-                int cx2 = (int)Math.Round(cx + dx * d, MidpointRounding.AwayFromZero);
-                int cz2 = (int)Math.Round(cz + dz * d, MidpointRounding.AwayFromZero);
-                if (cx2 >= 0 && cz2 >= 0 && cx2 < size && cz2 < size && inside[cz2 * size + cx2]) edge = d;
+                int cellX = (int)Math.Round(cx + dx * d, MidpointRounding.AwayFromZero);
+                int cellZ = (int)Math.Round(cz + dz * d, MidpointRounding.AwayFromZero);
+                if (cellX >= 0 && cellZ >= 0 && cellX < size && cellZ < size && inside[cellZ * size + cellX]) edge = d;
             }
             return edge;
         }

@@ -219,11 +219,11 @@ namespace PenPosts
                 else if (plugged.Count > 1) area += $" ({plugged.Count} small gaps ignored)";
                 return area;
             }
-            string un = pen.Square ? $"{pen.Radius * 2f:0.#} m square" : $"{pen.Radius:0.#} m radius";
-            if (pen.Forced || !PenShapes.Enabled) return un;
-            if (PenShapes.Unmeasured(pen)) return $"{un} (measuring the fence...)";
-            if (!string.IsNullOrEmpty(pen.ShapeNote)) return $"{un} ({pen.ShapeNote})";
-            return un;
+            string unfenced = pen.Square ? $"{pen.Radius * 2f:0.#} m square" : $"{pen.Radius:0.#} m radius";
+            if (pen.Forced || !PenShapes.Enabled) return unfenced;
+            if (PenShapes.Unmeasured(pen)) return $"{unfenced} (measuring the fence...)";
+            if (!string.IsNullOrEmpty(pen.ShapeNote)) return $"{unfenced} ({pen.ShapeNote})";
+            return unfenced;
         }
 
         private static string Label(Pen pen, string key, int value,
@@ -234,13 +234,13 @@ namespace PenPosts
             // written, the animals in it are found, and each is asked under every name
             // it answers to. A name that is itself a known pet is that pet, and isn't
             // matched in part against the others.
-            Func<string, bool> ready = CreatureNames.Ready() ? CreatureNames.Is : null;
+            Func<string, bool> isName = CreatureNames.Ready() ? CreatureNames.Is : null;
             var matched = inside.Where(kv => PenText.Whole(key, kv.Key) || PenText.Whole(key, kv.Value))
                 .Select(kv => grown.TryGetValue(kv.Key, out var gr) ? gr : kv.Key).Distinct().ToList();
-            if (matched.Count == 0 && (ready is null || !ready(key)))
+            if (matched.Count == 0 && (isName is null || !isName(key)))
                 matched = inside.Where(kv => !grown.ContainsKey(kv.Key) && (PenText.Part(key, kv.Key) || PenText.Part(key, kv.Value)))
                     .Select(kv => kv.Key).ToList();
-            string shown = ready != null ? CreatureNames.Shown(key) : null;
+            string shown = isName != null ? CreatureNames.Shown(key) : null;
             if (matched.Count == 1) return $"{matched[0]} {value}";
             if (matched.Count > 1) return $"{shown ?? Upper(key)} {value} ({string.Join(", ", matched)})";
             if (shown != null) return $"{shown} {value} (none inside)";
@@ -266,9 +266,9 @@ namespace PenPosts
                 var name = Localization.instance != null ? Localization.instance.Localize(c.m_name) : c.m_name;
                 counts.TryGetValue(name, out var n); counts[name] = n + 1;
                 prefabs[name] = Utils.GetPrefabName(c.gameObject);
-                var gw = c.GetComponent<Growup>();
-                var gc = gw != null && gw.m_grownPrefab != null ? gw.m_grownPrefab.GetComponent<Character>() : null;
-                if (gc != null) grown[name] = CreatureNames.Localize(gc.m_name);
+                var growup = c.GetComponent<Growup>();
+                var adult = growup != null && growup.m_grownPrefab != null ? growup.m_grownPrefab.GetComponent<Character>() : null;
+                if (adult != null) grown[name] = CreatureNames.Localize(adult.m_name);
             }
 
             int whole = pen.Cap > 0 ? pen.Cap : PenPostsPlugin.DefaultCap.Value;
