@@ -128,12 +128,8 @@ namespace PenPosts
         {
             if (bx < ax || bz < az)
             {
-                int t1 = ax;
-                ax = bx;
-                bx = t1;
-                int t2 = az;
-                az = bz;
-                bz = t2;
+                (ax, bx) = (bx, ax);
+                (az, bz) = (bz, az);
             }
             return Index(ax, az) * 2 + (bz == az ? 0 : 1);
         }

@@ -196,7 +196,7 @@ namespace PenPosts
                 if (!ShowAreaOnLook.Value) return;
 
                 Player player = Player.m_localPlayer;
-                GameObject hover = player == null || IsTyping() ? null : ((Humanoid)player).GetHoverObject();
+                GameObject hover = player == null || IsTyping() ? null : player.GetHoverObject();
                 Sign sign = hover == null ? null : hover.GetComponentInParent<Sign>();
                 Pen pen = sign == null ? null : PenRegistry.ParseSign(sign);
                 if (pen == null)

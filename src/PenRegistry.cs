@@ -261,7 +261,7 @@ namespace PenPosts {
       bool shared = PenPostsPlugin.ShareNumber == null || PenPostsPlugin.ShareNumber.Value;
       PenText.Caps caps;
       try {
-        caps = PenText.Parse(pen.Rest, names ? (Func<string, bool>)CreatureNames.Is : null, shared);
+        caps = PenText.Parse(pen.Rest, names ? CreatureNames.Is : null, shared);
       } catch (Exception e) {
         PenPostsPlugin.Log?.LogDebug("Reading a pen sign with the creatures' names failed: " + e.Message);
         caps = PenText.Parse(pen.Rest);
@@ -486,7 +486,7 @@ namespace PenPosts {
       if (dist < 0.05f) return pos;
       Vector3 dir = move / dist;
       float forward = Reach(from, dir, dist);
-      Pen pen = PenPosts.Context.CurrentPen;
+      Pen pen = Context.CurrentPen;
       string note = forward < dist - 0.01f ? "through a wall" : null;
       Vector3 spot = At(from, dir, forward, pos.y);
       // the young stay within their mother's pen; failing that, beside her

@@ -270,7 +270,7 @@ namespace PenPosts
                 {
                     float y = hit.point.y + step;
                     if (y >= probeToY) break;
-                    if (RoofRules.Gallery(Caves.Sample(new Vector3(from.x, y, from.z), out bool solid), solid, y, land, 0.5f))
+                    if (RoofRules.Gallery(Caves.Sample(new Vector3(from.x, y, from.z), out bool solid), solid, y, land, LandMargin))
                     { up = y; break; }
                 }
                 if (float.IsNaN(up)) return hit.point.y;    // a ceiling the pen counts
@@ -349,7 +349,7 @@ namespace PenPosts
                 if (ZoneSystem.instance.GetGroundHeight(prev, out float p)) from = p;
                 if (ZoneSystem.instance.GetGroundHeight(pos, out float g)) to = g;
             }
-            int how = RoofRules.Passage(throughRock, age, PassAge, throughBuilt, prev.y, from, pos.y, to, 0.5f, LiftRise);
+            int how = RoofRules.Passage(throughRock, age, PassAge, throughBuilt, prev.y, from, pos.y, to, LandMargin, LiftRise);
             if (how == 1) return "it's inside the rock";
             if (how == 2) return $"it went through something solid at {blocked.point.x:0.0}, {blocked.point.y:0.0}, {blocked.point.z:0.0} since it was at {prev.x:0.0}, {prev.y:0.0}, {prev.z:0.0} {age:0.0} s before";
             if (how == 3) return $"the game lifted it out of the ground onto the land on top: {age:0.0} s before it was at {prev.x:0.0}, {prev.y:0.0}, {prev.z:0.0}, {from - prev.y:0.0} m under the ground";

@@ -638,7 +638,7 @@ namespace PenPosts
 
         internal static int Count(GameObject prefab, PenShape shape)
         {
-            return Count(prefab, new Func<Vector3, bool>(shape.Contains));
+            return Count(prefab, shape.Contains);
         }
 
         internal static int Count(GameObject prefab, Func<Vector3, bool> inside)

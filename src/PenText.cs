@@ -60,8 +60,7 @@ namespace PenPosts
             }
             for (int i = 0; i < tokens.Count; i++)
             {
-                int dummy;
-                if (!used[i] && !IsNumber(tokens[i], out dummy)) title.Add(tokens[i]);
+                if (!used[i] && !IsNumber(tokens[i], out _)) title.Add(tokens[i]);
             }
             caps.Title = string.Join(" ", title);
             if (caps.Title.Length == 0 && caps.Kinds.Count > 0)
@@ -142,16 +141,14 @@ namespace PenPosts
 
         private static bool NumberAt(List<string> tokens, int k)
         {
-            int n;
-            return k < tokens.Count && IsNumber(tokens[k], out n);
+            return k < tokens.Count && IsNumber(tokens[k], out _);
         }
 
         private static bool Unused(List<string> tokens, bool[] used, int start, int len)
         {
             for (int j = start; j < start + len; j++)
             {
-                int dummy;
-                if (used[j] || IsNumber(tokens[j], out dummy)) return false;
+                if (used[j] || IsNumber(tokens[j], out _)) return false;
             }
             return true;
         }
@@ -186,8 +183,7 @@ namespace PenPosts
         // A word that can name a kind: two letters or more, not a number and not a stop word.
         private static bool IsKindWord(string s)
         {
-            int n;
-            return s.Length >= 2 && !IsNumber(s, out n) && !Skip.Contains(s);
+            return s.Length >= 2 && !IsNumber(s, out _) && !Skip.Contains(s);
         }
 
         /// <summary>"wolves" -> "wolf"; "boxes" -> "box". Words like "boss" and "class" keep their ss.</summary>

@@ -34,7 +34,7 @@ namespace PenPosts
 
         // Keeping a flyer off a cave's roof: asked first, before the game's own
         // under-world check and before the other mod's patch on it.
-        [HarmonyPrefix, HarmonyPriority(HarmonyLib.Priority.First), HarmonyBefore("ModAuthor.HearthBelow"),
+        [HarmonyPrefix, HarmonyPriority(Priority.First), HarmonyBefore("ModAuthor.HearthBelow"),
             HarmonyPatch(typeof(Character), "UnderWorldCheck")]
         private static void UnderWorldPrefix(Character __instance)
         {
