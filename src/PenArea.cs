@@ -252,7 +252,7 @@ namespace PenPosts
                     if (s_seeThrough) view.BallMaterial.SetInt("unity_GUIZTestMode", (int)CompareFunction.LessEqual);
                     view.BallMaterial.renderQueue = 3100;
                     renderer.sharedMaterial = view.BallMaterial;
-                    renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                    renderer.shadowCastingMode = ShadowCastingMode.Off;
                     renderer.receiveShadows = false;
                 }
             }
@@ -270,7 +270,7 @@ namespace PenPosts
         private static GameObject s_templateParent;
         private static Shader s_shader;
         private static bool s_seeThrough;       // the shader has a depth test that can be switched
-        private static UnityEngine.Mesh s_ball;
+        private static Mesh s_ball;
         private static bool s_warned;
 
         private static Shader UiShader()
@@ -422,7 +422,7 @@ namespace PenPosts
             if (s_seeThrough) material.SetInt("unity_GUIZTestMode", (int)depth);
             material.renderQueue = queue;
             renderer.sharedMaterial = material;
-            renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            renderer.shadowCastingMode = ShadowCastingMode.Off;
             renderer.receiveShadows = false;
             v.Faded.Add(material);
             // The colour the fade brings this part up to.
@@ -517,7 +517,7 @@ namespace PenPosts
         private static Mesh MakeMesh(string name, List<Vector3> verts, List<Color> colors, List<int> tris)
         {
             var mesh = new Mesh { name = name };
-            if (verts.Count > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            if (verts.Count > 65000) mesh.indexFormat = IndexFormat.UInt32;
             mesh.SetVertices(verts);
             mesh.SetColors(colors);
             mesh.SetTriangles(tris, 0);
@@ -650,14 +650,14 @@ namespace PenPosts
             m.SetColor(property, new Color(color.r * brightness, color.g * brightness, color.b * brightness, old.a * alphaScale));
         }
 
-        private static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Vector3, Vector3>> CircleRuns(Vector3 center, float radius)
+        private static List<KeyValuePair<Vector3, Vector3>> CircleRuns(Vector3 center, float radius)
         {
             int n = Mathf.Clamp(Mathf.RoundToInt(2f * Mathf.PI * radius / MarkSpacing), 16, 220);
-            var runs = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Vector3, Vector3>>(n);
+            var runs = new List<KeyValuePair<Vector3, Vector3>>(n);
             for (int i = 0; i < n; i++)
             {
                 float a = i * 2f * Mathf.PI / n, b = (i + 1) * 2f * Mathf.PI / n;
-                runs.Add(new System.Collections.Generic.KeyValuePair<Vector3, Vector3>(
+                runs.Add(new KeyValuePair<Vector3, Vector3>(
                     center + new Vector3(Mathf.Cos(a) * radius, 0f, Mathf.Sin(a) * radius),
                     center + new Vector3(Mathf.Cos(b) * radius, 0f, Mathf.Sin(b) * radius)));
             }
@@ -665,18 +665,18 @@ namespace PenPosts
         }
 
         /// <summary>A square pen's four sides, turned with the sign.</summary>
-        private static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Vector3, Vector3>> SquareRuns(Pen pen)
+        private static List<KeyValuePair<Vector3, Vector3>> SquareRuns(Pen pen)
         {
             Vector3 center = pen.Sign.transform.position;
             Vector3 side = pen.Facing * Vector3.right * pen.Radius;
             Vector3 across = pen.Facing * Vector3.forward * pen.Radius;
             Vector3 c0 = center - side - across, c1 = center + side - across, c2 = center + side + across, c3 = center - side + across;
-            var runs = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Vector3, Vector3>>
+            var runs = new List<KeyValuePair<Vector3, Vector3>>
             {
-                new System.Collections.Generic.KeyValuePair<Vector3, Vector3>(c0, c1),
-                new System.Collections.Generic.KeyValuePair<Vector3, Vector3>(c1, c2),
-                new System.Collections.Generic.KeyValuePair<Vector3, Vector3>(c2, c3),
-                new System.Collections.Generic.KeyValuePair<Vector3, Vector3>(c3, c0),
+                new KeyValuePair<Vector3, Vector3>(c0, c1),
+                new KeyValuePair<Vector3, Vector3>(c1, c2),
+                new KeyValuePair<Vector3, Vector3>(c2, c3),
+                new KeyValuePair<Vector3, Vector3>(c3, c0),
             };
             return runs;
         }
@@ -731,10 +731,10 @@ namespace PenPosts
         }
         private static readonly RaycastHit[] s_hits = new RaycastHit[16];
 
-        private static readonly System.Collections.Generic.HashSet<string> s_shownTold = new System.Collections.Generic.HashSet<string>();
+        private static readonly HashSet<string> s_shownTold = new HashSet<string>();
 
         /// <summary>The ward's marks, tinted, laid along the given runs about a metre apart, each set on what is under it.</summary>
-        private static GameObject ShowOutline(System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Vector3, Vector3>> runs, Color tint, bool cave)
+        private static GameObject ShowOutline(List<KeyValuePair<Vector3, Vector3>> runs, Color tint, bool cave)
         {
             PrivateArea template = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("guard_stone")?.GetComponent<PrivateArea>() : null;
             if (template == null || template.m_areaMarker == null) return null;
