@@ -7,7 +7,7 @@ namespace PenPosts
         internal const int Bounce = 2;
         internal const int GiveUp = 3;
 
-        internal static int Look(float since, float fromNow, float moved, ref int bounces, float within, float near, float far, int most)
+        internal static int Look(float since, float fromTaken, float fromPut, ref int bounces, float within, float near, float far, int most)
         {
             if (since < 0f) return Open;
             if (since > within)
@@ -15,7 +15,7 @@ namespace PenPosts
                 bounces = 0;
                 return Stuck;
             }
-            if (fromNow > near || moved < far) return Open;
+            if (fromTaken > near || fromPut < far) return Open;
             if (++bounces < most) return Bounce;
             bounces = 0;
             return GiveUp;

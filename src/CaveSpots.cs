@@ -17,7 +17,7 @@ namespace PenPosts
 
         internal static bool Rock(Vector3 p, float up)
         {
-            return Caves.Sample(new Vector3(p.x, p.y + up, p.z), out bool made) & made;
+            return Caves.Sample(new Vector3(p.x, p.y + up, p.z), out bool solid) & solid;
         }
 
         // Where a creature hearth-lifted at p would end up: going up its own column in steps until the
@@ -70,9 +70,9 @@ namespace PenPosts
             bool saw = false;
             for (float y = fromY; y <= toY + 0.001f; y += Step)
             {
-                bool dug = Caves.Sample(new Vector3(p.x, y, p.z), out bool made);
+                bool dug = Caves.Sample(new Vector3(p.x, y, p.z), out bool solid);
                 saw |= dug;
-                int now = !dug ? 2 : made ? 1 : 0;
+                int now = !dug ? 2 : solid ? 1 : 0;
                 if (now != state)
                 {
                     if (state >= 0)

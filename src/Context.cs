@@ -26,9 +26,9 @@ namespace PenPosts
                 // The caps' own matching: the animal's shown name, its prefab name,
                 // and its young's names.
                 string prefab = Utils.GetPrefabName(proc.gameObject);
-                int kind = PenText.KindCap(pen.Caps, CreatureNames.Ready() ? CreatureNames.Is : null, new[] { shown, prefab }, YoungNames(proc, prefab));
-                TellCap(pen, proc, shown, prefab, kind, whole);
-                if (kind > 0) return kind;
+                int kindCap = PenText.KindCap(pen.Caps, CreatureNames.Ready() ? CreatureNames.Is : null, new[] { shown, prefab }, YoungNames(proc, prefab));
+                TellCap(pen, proc, shown, prefab, kindCap, whole);
+                if (kindCap > 0) return kindCap;
             }
             return whole;
         }
@@ -56,13 +56,13 @@ namespace PenPosts
 
         // Says which cap an animal breeds up to, and how to name it on the sign when
         // the sign's kinds miss it.
-        private static void TellCap(Pen pen, Procreation proc, string shown, string prefab, int kind, int whole)
+        private static void TellCap(Pen pen, Procreation proc, string shown, string prefab, int kindCap, int whole)
         {
             if (pen.Sign == null || s_capTold.Count >= 20) return;
-            if (!s_capTold.Add($"{pen.Sign.GetInstanceID()}|{prefab}|{kind}|{pen.ReadAs}")) return;
+            if (!s_capTold.Add($"{pen.Sign.GetInstanceID()}|{prefab}|{kindCap}|{pen.ReadAs}")) return;
             string asked = PenRegistry.ShownAsWritten(pen.Sign) ? string.Join(", ", pen.Caps.Kinds.Select(k => $"'{k.Key}' {k.Value}")) : $"{pen.Caps.Kinds.Count} kind(s)";
-            PenPostsPlugin.Log?.LogInfo(kind > 0
-                ? $"Pen {PenRegistry.NameOf(pen)}: {shown} ({prefab}) breeds up to {kind} there, its kind's cap on the sign (the sign's kinds: {asked})."
+            PenPostsPlugin.Log?.LogInfo(kindCap > 0
+                ? $"Pen {PenRegistry.NameOf(pen)}: {shown} ({prefab}) breeds up to {kindCap} there, its kind's cap on the sign (the sign's kinds: {asked})."
                 : $"Pen {PenRegistry.NameOf(pen)}: {shown} ({prefab}) isn't one of the sign's kinds ({asked}), so it breeds up to " +
                   (whole > 0 ? $"{whole} (the sign's cap for every other kind, or Pen cap)." : $"its own cap ({proc.m_maxCreatures}, from LetMeTameYou or the game).") +
                   " Name it on the sign as the game shows it, with or without its spaces, or by its prefab name.");

@@ -203,8 +203,7 @@ namespace PenPosts
             }
             // A round pen: the ring and the ball.
             Vector3 c = pen.Sign.transform.position;
-            float groundY = pen.Floor;
-            Vector3 ground = new Vector3(c.x, groundY, c.z);
+            Vector3 ground = new Vector3(c.x, pen.Floor, c.z);
             if (pen.Cave)
             {
                 // In a cave the band, or else the marks, are laid on the cave's own floor.
@@ -671,14 +670,13 @@ namespace PenPosts
             Vector3 side = pen.Facing * Vector3.right * pen.Radius;
             Vector3 across = pen.Facing * Vector3.forward * pen.Radius;
             Vector3 c0 = center - side - across, c1 = center + side - across, c2 = center + side + across, c3 = center - side + across;
-            var runs = new List<KeyValuePair<Vector3, Vector3>>
+            return new List<KeyValuePair<Vector3, Vector3>>
             {
                 new KeyValuePair<Vector3, Vector3>(c0, c1),
                 new KeyValuePair<Vector3, Vector3>(c1, c2),
                 new KeyValuePair<Vector3, Vector3>(c2, c3),
                 new KeyValuePair<Vector3, Vector3>(c3, c0),
             };
-            return runs;
         }
 
         // How far apart the ring's segments are.

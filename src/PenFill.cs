@@ -363,14 +363,14 @@ namespace PenPosts
                 Cell(path[i + 1], out int nx, out int nz);
                 int hx = nx == cx ? 1 : 0;      // Side across the step.
                 int hz = hx == 0 ? 1 : 0;
-                int sx = SideBlocked(cx, cz, nx, nz, hx, hz, maxSide);
-                int sn = sx < 0 ? -1 : SideBlocked(cx, cz, nx, nz, -hx, -hz, maxSide);
-                if (sx < 0 || sn < 0)
+                int plusSide = SideBlocked(cx, cz, nx, nz, hx, hz, maxSide);
+                int minusSide = plusSide < 0 ? -1 : SideBlocked(cx, cz, nx, nz, -hx, -hz, maxSide);
+                if (plusSide < 0 || minusSide < 0)
                 {
                     lastWidth = -1;
                     continue;
                 }
-                int width = sx + sn - 1;
+                int width = plusSide + minusSide - 1;
                 if (width == lastWidth && hx == lastHoriz)
                 {
                     continue;
@@ -378,7 +378,7 @@ namespace PenPosts
                 lastWidth = width;
                 lastHoriz = hx;
                 Gap g = new Gap { Width = width, PathIndex = i };
-                for (int j = -(sn - 1); j <= sx - 1; j++)
+                for (int j = -(minusSide - 1); j <= plusSide - 1; j++)
                 {
                     g.Edges.Add(EdgeKey(cx + hx * j, cz + hz * j, nx + hx * j, nz + hz * j));
                 }
@@ -386,7 +386,7 @@ namespace PenPosts
                 {
                     continue;
                 }
-                float slideFrom = (sx - sn) * 0.5f;
+                float slideFrom = (plusSide - minusSide) * 0.5f;
                 g.X = (cx + nx) * 0.5f + hx * slideFrom;
                 g.Z = (cz + nz) * 0.5f + hz * slideFrom;
                 gaps.Add(g);

@@ -136,9 +136,9 @@ namespace PenPosts
             if (now - s_swept < 30f) return;
             s_swept = now;
             var gone = new List<int>();
-            foreach (KeyValuePair<int, Seen> e in s_seen)
+            foreach (KeyValuePair<int, Seen> entry in s_seen)
             {
-                if (e.Value.C == null) gone.Add(e.Key);
+                if (entry.Value.C == null) gone.Add(entry.Key);
             }
             foreach (int id in gone) s_seen.Remove(id);
         }

@@ -336,7 +336,7 @@ namespace PenPosts {
       // down into a cave below it
       Level(pen);
       if (pen.Cave) return pos.y > pen.Floor - CaveDepth && pos.y < pen.Floor + CaveDepth;
-      if (pos.y < pen.Floor - CaveDepth && Caves.Sample(pos + Vector3.up, out bool mouth) && !mouth)
+      if (pos.y < pen.Floor - CaveDepth && Caves.Sample(pos + Vector3.up, out bool solid) && !solid)
         return false;
       return true;
     }

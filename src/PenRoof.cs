@@ -128,8 +128,8 @@ namespace PenPosts
             if (maxX < 0) { r.Ready = true; return r; }   // nothing to map
             int width = (maxX - minX) / step + 1, height = (maxZ - minZ) / step + 1;
             var cell = new int[width * height];
-            var gap = new float[width * height];
-            for (int i = 0; i < cell.Length; i++) { cell[i] = -1; gap[i] = float.MaxValue; }
+            var fromMiddle = new float[width * height];
+            for (int i = 0; i < cell.Length; i++) { cell[i] = -1; fromMiddle[i] = float.MaxValue; }
             float half = (step - 1) * 0.5f;            // from a reading's corner to the middle of the block of cells it stands for
             var todo = new List<int>();
             var floorSpread = new List<float>();
@@ -138,7 +138,7 @@ namespace PenPosts
                 if (!s.In[i] || float.IsNaN(s.Floor[i])) continue;
                 int gx = i % n - minX, gz = i / n - minZ, cx = gx / step, cz = gz / step, bin = cz * width + cx;
                 float d = Mathf.Abs(gx - (cx * step + half)) + Mathf.Abs(gz - (cz * step + half));
-                if (d < gap[bin]) { gap[bin] = d; cell[bin] = i; }
+                if (d < fromMiddle[bin]) { fromMiddle[bin] = d; cell[bin] = i; }
             }
             foreach (int i in cell)
             {
@@ -332,27 +332,26 @@ namespace PenPosts
             Masks();
             float age = prevAt < 0 ? float.NaN : Time.time - prevAt;
             bool recent = !float.IsNaN(age) && age <= PassAge;
-            bool hereCave;
-            bool throughRock = Caves.Sample(pos + Vector3.up * 0.5f, out hereCave) && hereCave;
+            bool throughRock = Caves.Sample(pos + Vector3.up * 0.5f, out bool solid) && solid;
             bool throughBuilt = false;
             RaycastHit blocked = default(RaycastHit);
             if (recent && !throughRock
                 && Physics.Linecast(prev + Vector3.up * 0.5f, pos + Vector3.up * 0.5f, out blocked, s_solidMask, QueryTriggerInteraction.Ignore))
             {
-                bool wall = blocked.collider != null && (1 << blocked.collider.gameObject.layer & s_builtMask) != 0;
-                bool over = wall && Physics.Linecast(prev + Vector3.up * 1.0f, pos + Vector3.up * 1.0f, s_solidMask, QueryTriggerInteraction.Ignore);
-                throughBuilt = RoofRules.LineThrough(true, wall, over);
+                bool lowBuilt = blocked.collider != null && (1 << blocked.collider.gameObject.layer & s_builtMask) != 0;
+                bool highHit = lowBuilt && Physics.Linecast(prev + Vector3.up * 1.0f, pos + Vector3.up * 1.0f, s_solidMask, QueryTriggerInteraction.Ignore);
+                throughBuilt = RoofRules.LineThrough(true, lowBuilt, highHit);
             }
-            float from = float.NaN, to = float.NaN;
+            float prevLand = float.NaN, land = float.NaN;
             if (!throughRock && recent && !throughBuilt && pos.y - prev.y >= LiftRise && ZoneSystem.instance != null)
             {
-                if (ZoneSystem.instance.GetGroundHeight(prev, out float p)) from = p;
-                if (ZoneSystem.instance.GetGroundHeight(pos, out float g)) to = g;
+                if (ZoneSystem.instance.GetGroundHeight(prev, out float p)) prevLand = p;
+                if (ZoneSystem.instance.GetGroundHeight(pos, out float g)) land = g;
             }
-            int how = RoofRules.Passage(throughRock, age, PassAge, throughBuilt, prev.y, from, pos.y, to, LandMargin, LiftRise);
+            int how = RoofRules.Passage(throughRock, age, PassAge, throughBuilt, prev.y, prevLand, pos.y, land, LandMargin, LiftRise);
             if (how == 1) return "it's inside the rock";
             if (how == 2) return $"it went through something solid at {blocked.point.x:0.0}, {blocked.point.y:0.0}, {blocked.point.z:0.0} since it was at {prev.x:0.0}, {prev.y:0.0}, {prev.z:0.0} {age:0.0} s before";
-            if (how == 3) return $"the game lifted it out of the ground onto the land on top: {age:0.0} s before it was at {prev.x:0.0}, {prev.y:0.0}, {prev.z:0.0}, {from - prev.y:0.0} m under the ground";
+            if (how == 3) return $"the game lifted it out of the ground onto the land on top: {age:0.0} s before it was at {prev.x:0.0}, {prev.y:0.0}, {prev.z:0.0}, {prevLand - prev.y:0.0} m under the ground";
             return null;
         }
 

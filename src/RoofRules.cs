@@ -24,10 +24,10 @@ namespace PenPosts
 
         internal static float Ceiling(float floorY, float rockY, float builtY)
         {
-            float cap = NoRoof;
-            if (Finite(rockY) && rockY > floorY) cap = rockY;
-            if (Finite(builtY) && builtY > floorY && builtY < cap) cap = builtY;
-            return cap;
+            float ceiling = NoRoof;
+            if (Finite(rockY) && rockY > floorY) ceiling = rockY;
+            if (Finite(builtY) && builtY > floorY && builtY < ceiling) ceiling = builtY;
+            return ceiling;
         }
 
         internal static float LandRoof(float floorY, float landY, float minRoom)
